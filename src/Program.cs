@@ -1,7 +1,7 @@
 /*
  * Reads the default Firebird instance folder from the registry, checks that its gsec tool exists,
  * then runs gsec as sysdba with the old password and pipes it a command setting the new one. Each
- * check that fails returns its own code from 200 to 206, and success returns 0.
+ * check that fails returns its own code from 200 to 207, and success returns 0.
  */
 using Microsoft.Win32;
 using System;
@@ -91,10 +91,14 @@ namespace FbUserPasswordModify
             errorMsg = proc.StandardError.ReadToEnd();
             proc.WaitForExit(5000);
 
-            // Only this exact message maps to 206; any other error text still returns 0.
+            // This exact message maps to 206; any other error text besides gsec's prompts maps to 207.
             if(!string.IsNullOrEmpty(errorMsg) && errorMsg.Contains("Your user name and password are not defined"))
                 // 206:用户名密码不正确
                 return 206;
+
+            if (errorMsg.Replace("GSEC>", "").Trim().Length > 0)
+                // 207:gsec 执行失败
+                return 207;
             
             // 执行成功
             return 0;

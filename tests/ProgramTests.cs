@@ -37,6 +37,7 @@ namespace FbUserPasswordModify.Tests
                 @"ISC_PASSWORD=""(.*)""").Groups[1].Value;
             string newPassword = "n\"w\\";
 
+            Assert.Equal(207, Run("stubs/registry", password, "a b"));
             Assert.Equal(0, Run("stubs/registry", password, newPassword));
             Assert.Equal(206, Run("stubs/registry", password, newPassword));
             Assert.Equal(0, Run("stubs/registry", newPassword, password));
